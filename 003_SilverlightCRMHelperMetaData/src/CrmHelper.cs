@@ -31,13 +31,13 @@ namespace SilverlightCRMHelper.MetaData
                 Parameters = new ParameterCollection() { new KeyValuePair<string, object>("ParameterXml", ParameterXml) }
             };
             // Publishing takes the settings XML as the "ParameterXml" parameter.
+            _publishService.ExecuteCompleted += new EventHandler<Model.ExecuteCompletedEventArgs>(_publishService_ExecuteCompleted);
             _publishService.ExecuteAsync(_request, new AsyncStateResult<bool>
             {
                 AsyncCallBack = AsyncCallBack,
                 Data = _status,
                 Service = _publishService
             });
-            _publishService.ExecuteCompleted += new EventHandler<Model.ExecuteCompletedEventArgs>(_publishService_ExecuteCompleted);
             return _status;
         }
         #region Create
@@ -93,8 +93,9 @@ namespace SilverlightCRMHelper.MetaData
                         new KeyValuePair<string,object>("ComponentType", 1)
                     }
                 };
-                // One handler is added per component, and each reply removes one of them, so the
-                // number of handlers stays equal to the number of pending replies.
+                // Removing the handler before adding it keeps one copy subscribed for all the
+                // replies; the last reply removes it.
+                serviceClient.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(serviceClient_ExecuteCompleted);
                 serviceClient.ExecuteCompleted += new EventHandler<Model.ExecuteCompletedEventArgs>(serviceClient_ExecuteCompleted);
 
                 serviceClient.ExecuteAsync(_request, new AsyncStateResult<bool>
@@ -137,7 +138,6 @@ namespace SilverlightCRMHelper.MetaData
                         new KeyValuePair<string,object>("Status", Status)
                     };
 
-            // This handler has an empty body, so it neither fills Data nor calls CallCompleted.
             setStateClient.ExecuteCompleted += new EventHandler<Model.ExecuteCompletedEventArgs>(setStateClient_ExecuteCompleted);
             setStateClient.ExecuteAsync(_request, new AsyncStateResult<bool>
             {
@@ -331,8 +331,10 @@ namespace SilverlightCRMHelper.MetaData
         private static int _AddExisitingComponentToSolutionCount = 0;
         private static void setStateClient_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
-
-
+            var AsyncState = e.UserState as AsyncStateResult<bool>;
+            AsyncState.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(setStateClient_ExecuteCompleted);
+            AsyncState.Data = e.Result != null;
+            AsyncState.CallCompleted();
         }
 
         private static void retrieveRibbonService_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
@@ -354,7 +356,6 @@ namespace SilverlightCRMHelper.MetaData
         {
 
             var AsyncState = e.UserState as AsyncStateResult<bool>;
-            AsyncState.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(serviceClient_ExecuteCompleted);
             // This shared counter tracks how many AddSolutionComponent replies are still
             // outstanding across all callers.
             _AddExisitingComponentToSolutionCount--;
@@ -364,7 +365,10 @@ namespace SilverlightCRMHelper.MetaData
             // reply, and Data then holds only that reply's result. An empty id list sends nothing,
             // so the callback never runs.
             if (_AddExisitingComponentToSolutionCount == 0)
+            {
+                AsyncState.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(serviceClient_ExecuteCompleted);
                 AsyncState.CallCompleted();
+            }
 
 
 
