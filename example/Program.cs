@@ -1,9 +1,11 @@
 using System;
+using System.Collections.ObjectModel;
 using System.ServiceModel;
 using System.Threading;
 using CrmPluginHost;
 using Microsoft.Xrm.Sdk;
 using ProductEditorSettings;
+using SilverlightCRMHelper;
 using SilverlightCRMHelper.MetaData;
 using Model = SilverlightCRMHelper.Model;
 
@@ -41,9 +43,9 @@ namespace Example
             var client = new Model.OrganizationServiceClient(new BasicHttpBinding(), new EndpointAddress(args[0]));
             Console.WriteLine("003 CreateSettingsRecord: " + Wait<bool>(done => client.CreateSettingsRecord("account", "<settings />", done)));
             var query = new Model.QueryExpression { EntityName = "lantebex_producteditorsettings", ColumnSet = new Model.ColumnSet { AllColumns = true } };
-            foreach (var record in Wait<System.Collections.ObjectModel.ObservableCollection<Model.Entity>>(done => client.RetrieveMultiple(query, done)))
-                Console.WriteLine("003 RetrieveMultiple: " + record.LogicalName + " " + record.Id + " lantebex_name=" + SilverlightCRMHelper.CollectionExtensions.GetItem(record.Attributes, "lantebex_name"));
-            foreach (var entity in Wait<System.Collections.ObjectModel.ObservableCollection<Model.EntityMetadata>>(done => client.GetAllEntities(Model.EntityFilters.Entity, done)))
+            foreach (var record in Wait<ObservableCollection<Model.Entity>>(done => client.RetrieveMultiple(query, done)))
+                Console.WriteLine("003 RetrieveMultiple: " + record.LogicalName + " " + record.Id + " lantebex_name=" + record.Attributes.GetItem("lantebex_name"));
+            foreach (var entity in Wait<ObservableCollection<Model.EntityMetadata>>(done => client.GetAllEntities(Model.EntityFilters.Entity, done)))
                 Console.WriteLine("003 GetAllEntities: " + entity.LogicalName + " " + entity.MetadataId);
         }
 

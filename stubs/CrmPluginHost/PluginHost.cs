@@ -35,13 +35,8 @@ namespace CrmPluginHost
                 Depth = depth,
                 UserId = Guid.NewGuid()
             };
-            Entity record;
-            if (Service.Records.TryGetValue(id, out record))
-            {
-                context.InputParameters["Target"] = record;
-                if (messageName == "Update")
-                    context.PostEntityImages["PostImage"] = record;
-            }
+            if (messageName == "Update")
+                context.PostEntityImages["PostImage"] = Service.Records[id];
             plugin.Execute(this);
         }
 
