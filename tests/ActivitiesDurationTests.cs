@@ -19,13 +19,44 @@ namespace BackEnd.Tests
             caseId = host.Service.Create(new Entity("incident"));
         }
 
-        private Entity CreateActivity(string logicalName, EntityReference regarding, int? duration, int depth = 1)
+        private Entity CreateActivity(string logicalName, EntityReference regarding, int? duration, int depth = 1, Action interleaved = null)
         {
             var activity = new Entity(logicalName) { ["regardingobjectid"] = regarding };
             if (duration.HasValue)
                 activity["actualdurationminutes"] = duration.Value;
-            host.Execute(plugin, "Create", logicalName, host.Service.Create(activity), depth);
+            host.Execute(interleaved == null ? plugin : new Interleaved(plugin, interleaved), "Create", logicalName, host.Service.Create(activity), depth);
             return activity;
+        }
+
+        /// <summary>
+        /// Runs the plug-in on its host's services, and runs another action, such as a second run
+        /// on the same plug-in instance, when the plug-in asks for the tracing service, after it has
+        /// made its organization service.
+        /// </summary>
+        private class Interleaved : IPlugin, IServiceProvider
+        {
+            private readonly IPlugin plugin;
+            private readonly Action between;
+            private IServiceProvider host;
+
+            public Interleaved(IPlugin plugin, Action between)
+            {
+                this.plugin = plugin;
+                this.between = between;
+            }
+
+            public void Execute(IServiceProvider serviceProvider)
+            {
+                host = serviceProvider;
+                plugin.Execute(this);
+            }
+
+            public object GetService(Type serviceType)
+            {
+                if (serviceType == typeof(ITracingService))
+                    between();
+                return host.GetService(serviceType);
+            }
         }
 
         private object SummaryDuration(Guid id)
@@ -72,6 +103,19 @@ namespace BackEnd.Tests
             CreateActivity("task", new EntityReference("incident", caseId), null);
 
             Assert.Equal(0, SummaryDuration(caseId));
+        }
+
+        [Fact]
+        public void RunsInterleavedOnOnePluginInstance_EachUseTheirOwnHostsService()
+        {
+            var other = new PluginHost();
+            Guid otherCaseId = other.Service.Create(new Entity("incident"));
+            Guid otherActivityId = other.Service.Create(new Entity("task") { ["regardingobjectid"] = new EntityReference("incident", otherCaseId), ["actualdurationminutes"] = 10 });
+
+            CreateActivity("task", new EntityReference("incident", caseId), 30, interleaved: () => other.Execute(plugin, "Create", "task", otherActivityId));
+
+            Assert.Equal(30, SummaryDuration(caseId));
+            Assert.Equal(10, other.Service.Records[otherCaseId]["talvotix_summaryduration"]);
         }
 
         [Fact]

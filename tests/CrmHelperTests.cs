@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using OrganizationServiceStandIn;
 using SilverlightCRMHelper;
@@ -43,17 +44,18 @@ namespace BackEnd.Tests
             host.Close();
         }
 
+        private static Task<T> Start<T>(Action<Action<T>> send)
+        {
+            var reply = new TaskCompletionSource<T>();
+            send(result => reply.TrySetResult(result));
+            return reply.Task;
+        }
+
         private static T Wait<T>(Action<Action<T>> send)
         {
-            T result = default(T);
-            var replied = new ManualResetEvent(false);
-            send(reply =>
-            {
-                result = reply;
-                replied.Set();
-            });
-            Assert.True(replied.WaitOne(TimeSpan.FromSeconds(30)), "the callback did not run");
-            return result;
+            Task<T> reply = Start(send);
+            Assert.True(reply.Wait(TimeSpan.FromSeconds(30)), "the callback did not run");
+            return reply.Result;
         }
 
         private ObservableCollection<Entity> Records(string entityName)
@@ -156,6 +158,50 @@ namespace BackEnd.Tests
 
             EntityMetadata contact = Wait<EntityMetadata>(done => client.GetEntity("contact", EntityFilters.All, Guid.Empty, true, done));
             Assert.Equal(all.Single(m => m.LogicalName == "contact").MetadataId, contact.MetadataId);
+        }
+
+        [Fact]
+        public async Task RequestsPendingTogetherOnOneClient_EachGetTheirOwnReply()
+        {
+            Guid siteMapId = Store("sitemap");
+            Guid accountId = Store("account");
+            var accounts = new QueryExpression { EntityName = "account", ColumnSet = new ColumnSet { AllColumns = true } };
+            var siteMaps = new QueryExpression { EntityName = "sitemap", ColumnSet = new ColumnSet { AllColumns = true } };
+            EntityMetadata returned = null;
+
+            var accountRecords = Start<ObservableCollection<Entity>>(done => client.RetrieveMultiple(accounts, done));
+            var siteMapRecords = Start<ObservableCollection<Entity>>(done => client.RetrieveMultiple(siteMaps, done));
+            var siteMap = Start<Entity>(done => client.GetSiteMap(done));
+            var published = Start<bool>(done => client.PublishRequest("<importexportxml />", done));
+            var added = Start<bool>(done => client.AddExisitingComponentToSolution("settings", new List<Guid> { accountId }, done));
+            var account = Start<EntityMetadata>(done => returned = client.GetEntity("account", EntityFilters.Entity, Guid.Empty, true, done));
+            var siteMapMetadata = Start<EntityMetadata>(done => client.GetEntity("sitemap", EntityFilters.Entity, Guid.Empty, true, done));
+            var all = Start<ObservableCollection<EntityMetadata>>(done => client.GetAllEntities(EntityFilters.Entity, done));
+            var allAgain = Start<ObservableCollection<EntityMetadata>>(done => client.GetAllEntities(EntityFilters.Entity, done));
+
+            Task replies = Task.WhenAll(accountRecords, siteMapRecords, siteMap, published, added, account, siteMapMetadata, all, allAgain);
+            Assert.True(replies == await Task.WhenAny(replies, Task.Delay(TimeSpan.FromSeconds(30))), "a callback did not run");
+            Assert.Equal(accountId, (await accountRecords).Single().Id);
+            Assert.Equal(siteMapId, (await siteMapRecords).Single().Id);
+            Assert.Equal(siteMapId, (await siteMap).Id);
+            Assert.True(await published && await added);
+            Assert.Same(returned, await account);
+            Assert.Equal("account", returned.LogicalName);
+            Assert.Equal("sitemap", (await siteMapMetadata).LogicalName);
+            Assert.Equal(2, (await all).Count);
+            Assert.Equal(2, (await allAgain).Count);
+        }
+
+        [Fact]
+        public void FailedRequests_StillCallBackWithNothing()
+        {
+            host.Close();
+
+            Assert.False(Wait<bool>(done => client.PublishRequest("<importexportxml />", done)));
+            Assert.False(Wait<bool>(done => client.CreateSettingsRecord("account", "<settings />", done)));
+            Assert.Empty(Records("account"));
+            Assert.Empty(Wait<ObservableCollection<EntityMetadata>>(done => client.GetAllEntities(EntityFilters.Entity, done)));
+            Assert.Null(Wait<EntityMetadata>(done => client.GetEntity("account", EntityFilters.Entity, Guid.Empty, true, done)).LogicalName);
         }
 
         [Fact]

@@ -12,13 +12,12 @@ namespace CaseRelated_ActivitiesDuration
     /// </summary>
     public class Task : IPlugin
     {
-        IOrganizationService service = null;
         public void Execute(IServiceProvider serviceprodider) {
             try {
                 IPluginExecutionContext context = (IPluginExecutionContext)serviceprodider.GetService(typeof(IPluginExecutionContext));
 
                 IOrganizationServiceFactory Factory = (IOrganizationServiceFactory)serviceprodider.GetService(typeof(IOrganizationServiceFactory));
-                service = Factory.CreateOrganizationService(context.UserId);
+                IOrganizationService service = Factory.CreateOrganizationService(context.UserId);
 
                 ITracingService tracingservice = (ITracingService)serviceprodider.GetService(typeof(ITracingService));
                 Entity CurrRecord = null;

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using SilverlightCRMHelper.Model;
 
 namespace SilverlightCRMHelper
@@ -9,6 +10,8 @@ namespace SilverlightCRMHelper
     /// </summary>
     public class AsyncStateResult<T>
     {
+        private bool replied;
+
         public Action<T> AsyncCallBack { get; set; }
 
         public T Data { get; set; }
@@ -22,6 +25,22 @@ namespace SilverlightCRMHelper
         {
             if (AsyncCallBack != null)
                 AsyncCallBack(Data);
+        }
+
+        /// <summary>
+        /// The state of the request that a completed event answers, for the handler of requests
+        /// with this type of state and the named response (none for Create). It is null when the
+        /// reply is another request's, or another copy of the handler took it already: each pending
+        /// request subscribes a copy of its handler, and every copy sees every reply on the client.
+        /// A failed reply has no response name, so the first handler for its type of state takes it.
+        /// </summary>
+        public static AsyncStateResult<T> ReplyTo(AsyncCompletedEventArgs e, string responseName = null)
+        {
+            var state = e.UserState as AsyncStateResult<T>;
+            if (state == null || state.replied || (e.Error == null && responseName != null && ((ExecuteCompletedEventArgs)e).Result.ResponseName != responseName))
+                return null;
+            state.replied = true;
+            return state;
         }
     }
 }

@@ -314,12 +314,13 @@ namespace SilverlightCRMHelper.MetaData
 
         private static void _publishService_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
-            var AsyncState = e.UserState as AsyncStateResult<bool>;
+            var AsyncState = AsyncStateResult<bool>.ReplyTo(e, "PublishXml");
+            if (AsyncState == null) return;
             // The handler is removed first so that a later request on the same client does not run
             // it a second time.
             AsyncState.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(_publishService_ExecuteCompleted);
             // A non-null response counts as success. No response fields are inspected.
-            AsyncState.Data = e.Result != null;
+            AsyncState.Data = e.Error == null && e.Result != null;
             AsyncState.CallCompleted();
 
 
@@ -331,21 +332,22 @@ namespace SilverlightCRMHelper.MetaData
         private static int _AddExisitingComponentToSolutionCount = 0;
         private static void setStateClient_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
-            var AsyncState = e.UserState as AsyncStateResult<bool>;
+            var AsyncState = AsyncStateResult<bool>.ReplyTo(e, "SetState");
+            if (AsyncState == null) return;
             AsyncState.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(setStateClient_ExecuteCompleted);
-            AsyncState.Data = e.Result != null;
+            AsyncState.Data = e.Error == null && e.Result != null;
             AsyncState.CallCompleted();
         }
 
         private static void retrieveRibbonService_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
             //If "RetrieveEntityRibbon" => we got what we wanted
-            if (e.Result.ResponseName != "RetrieveEntityRibbon") return;
-            var blankByte = e.UserState as AsyncStateResult<byte[]>;
+            var blankByte = AsyncStateResult<byte[]>.ReplyTo(e, "RetrieveEntityRibbon");
+            if (blankByte == null) return;
             blankByte.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(retrieveRibbonService_ExecuteCompleted);
             // Data is replaced only when the result is a byte array. Otherwise the 4096-byte
             // placeholder stays in Data.
-            if (e.Result.Results.GetItem("CompressedEntityXml") is byte[])
+            if (e.Error == null && e.Result.Results.GetItem("CompressedEntityXml") is byte[])
             {
                 blankByte.Data = e.Result.Results.GetItem("CompressedEntityXml") as byte[];
             }
@@ -355,12 +357,13 @@ namespace SilverlightCRMHelper.MetaData
         private static void serviceClient_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
 
-            var AsyncState = e.UserState as AsyncStateResult<bool>;
+            var AsyncState = AsyncStateResult<bool>.ReplyTo(e, "AddSolutionComponent");
+            if (AsyncState == null) return;
             // This shared counter tracks how many AddSolutionComponent replies are still
             // outstanding across all callers.
             _AddExisitingComponentToSolutionCount--;
             // Success here means only that a response object came back.
-            AsyncState.Data = e.Result != null;
+            AsyncState.Data = e.Error == null && e.Result != null;
             // The callback fires once, after the last reply. With three ids it fires on the third
             // reply, and Data then holds only that reply's result. An empty id list sends nothing,
             // so the callback never runs.
@@ -377,12 +380,12 @@ namespace SilverlightCRMHelper.MetaData
         private static void Service_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
             //If "RetrieveMultiple" => we got what we wanted
-            if (e.Result.ResponseName != "RetrieveMultiple") return;
-            var blankEntity = e.UserState as AsyncStateResult<Entity>;
+            var blankEntity = AsyncStateResult<Entity>.ReplyTo(e, "RetrieveMultiple");
+            if (blankEntity == null) return;
             blankEntity.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(Service_ExecuteCompleted);
             // Only the first sitemap record is kept. When no record comes back, Data keeps the
             // empty Entity created by GetSiteMap.
-            if (e.Result.Results.GetItem("EntityCollection") != null && (e.Result.Results.GetItem("EntityCollection") as EntityCollection).Entities.Count > 0)
+            if (e.Error == null && e.Result.Results.GetItem("EntityCollection") != null && (e.Result.Results.GetItem("EntityCollection") as EntityCollection).Entities.Count > 0)
                 blankEntity.Data = (e.Result.Results.GetItem("EntityCollection") as EntityCollection).Entities[0];
 
             blankEntity.CallCompleted();
@@ -391,12 +394,12 @@ namespace SilverlightCRMHelper.MetaData
         private static void _serviceclient_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
             //If "ExportSolution" => we got what we wanted
-            if (e.Result.ResponseName != "ExportSolution") return;
-            var blankByte = e.UserState as AsyncStateResult<byte[]>;
+            var blankByte = AsyncStateResult<byte[]>.ReplyTo(e, "ExportSolution");
+            if (blankByte == null) return;
             blankByte.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(_serviceclient_ExecuteCompleted);
             // Data is replaced only when the result is a byte array. Otherwise the 4096-byte
             // placeholder stays in Data.
-            if (e.Result.Results.GetItem("ExportSolutionFile") is byte[])
+            if (e.Error == null && e.Result.Results.GetItem("ExportSolutionFile") is byte[])
             {
                 blankByte.Data = e.Result.Results.GetItem("ExportSolutionFile") as byte[];
             }
@@ -406,39 +409,39 @@ namespace SilverlightCRMHelper.MetaData
         private static void _serviceclient_ImportExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
             //If "ImportSolution" => we got what we wanted
-            if (e.Result.ResponseName != "ImportSolution") return;
-            var blankBool = e.UserState as AsyncStateResult<bool>;
+            var blankBool = AsyncStateResult<bool>.ReplyTo(e, "ImportSolution");
+            if (blankBool == null) return;
             blankBool.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(_serviceclient_ImportExecuteCompleted);
             // Any "ImportSolution" response is treated as success.
-            blankBool.Data = e.Result != null;
+            blankBool.Data = e.Error == null && e.Result != null;
             blankBool.CallCompleted();
         }
 
 
         private static void _serviceclient_CreateCompleted(object sender, Model.CreateCompletedEventArgs e)
         {
-            var AsyncState = e.UserState as AsyncStateResult<bool>;
+            var AsyncState = AsyncStateResult<bool>.ReplyTo(e);
+            if (AsyncState == null) return;
             AsyncState.Service.CreateCompleted -= new EventHandler<Model.CreateCompletedEventArgs>(_serviceclient_CreateCompleted);
             // The create call counts as successful when the server returns a record id other than
             // Guid.Empty.
-            AsyncState.Data = e.Result != Guid.Empty;
+            AsyncState.Data = e.Error == null && e.Result != Guid.Empty;
             AsyncState.CallCompleted();
         }
 
         private static void ServiceClient_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
             //If "RetrieveMultiple" => we got what we wanted
-            if (e.Result.ResponseName != "RetrieveMultiple") return;
-            var _data = e.UserState as AsyncStateResult<ObservableCollection<Entity>>;
+            var _data = AsyncStateResult<ObservableCollection<Entity>>.ReplyTo(e, "RetrieveMultiple");
             // A sitemap request also answers "RetrieveMultiple" but carries an
-            // AsyncStateResult<Entity>. The cast gives null for that state, so this handler stays
+            // AsyncStateResult<Entity>. ReplyTo gives null for that state, so this handler stays
             // subscribed and leaves that reply alone.
             if (_data != null)
             {
                 _data.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(ServiceClient_ExecuteCompleted);
                 // Entities are appended to the collection the caller already holds, so any UI
                 // bound to it updates as items arrive.
-                if (e.Result.Results.GetItem("EntityCollection") != null && (e.Result.Results.GetItem("EntityCollection") as EntityCollection).Entities.Count > 0)
+                if (e.Error == null && e.Result.Results.GetItem("EntityCollection") != null && (e.Result.Results.GetItem("EntityCollection") as EntityCollection).Entities.Count > 0)
                     foreach (var item in (e.Result.Results.GetItem("EntityCollection") as EntityCollection).Entities)
                         _data.Data.Add(item);
                 _data.CallCompleted();

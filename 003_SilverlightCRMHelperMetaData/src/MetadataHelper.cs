@@ -53,14 +53,20 @@ namespace SilverlightCRMHelper.MetaData
         static void Service_ExecuteCompleted(object sender, ExecuteCompletedEventArgs e)
         {
             // Every subscriber of ExecuteCompleted sees every response on this client, so only
-            // "RetrieveEntity" answers are handled here.
-            if (e.Result.ResponseName == "RetrieveEntity")
+            // a "RetrieveEntity" answer, or the failure, of one GetEntity request is handled here.
+            AsyncStateResult<EntityMetadata> _state = AsyncStateResult<EntityMetadata>.ReplyTo(e, "RetrieveEntity");
+            if (_state != null)
             {
-                AsyncStateResult<EntityMetadata> _state = e.UserState as AsyncStateResult<EntityMetadata>;
                 // Detaching here keeps handlers from piling up across repeated calls.
                 _state.Service.ExecuteCompleted -= new EventHandler<ExecuteCompletedEventArgs>(Service_ExecuteCompleted);
-                OrganizationResponse _Response = e.Result;
-                _state.Data = (EntityMetadata)e.Result.Results.GetItem<string, object>("EntityMetadata");
+                OrganizationResponse _Response = e.Error == null ? e.Result : null;
+                if (_Response != null)
+                {
+                    // The reply is copied into the instance already returned to the caller.
+                    EntityMetadata _Metadata = (EntityMetadata)_Response.Results.GetItem<string, object>("EntityMetadata");
+                    _state.Data.LogicalName = _Metadata.LogicalName;
+                    _state.Data.MetadataId = _Metadata.MetadataId;
+                }
                 _state.CallCompleted();
             }
         }
@@ -68,17 +74,18 @@ namespace SilverlightCRMHelper.MetaData
         static void _serviceclient_ExecuteCompleted(object sender, ExecuteCompletedEventArgs e)
         {
             // Responses to other requests on the same client are ignored by name.
-            if (e.Result.ResponseName == "RetrieveAllEntities")
+            AsyncStateResult<ObservableCollection<EntityMetadata>> _state = AsyncStateResult<ObservableCollection<EntityMetadata>>.ReplyTo(e, "RetrieveAllEntities");
+            if (_state != null)
             {
-                AsyncStateResult<ObservableCollection<EntityMetadata>> _state = e.UserState as AsyncStateResult<ObservableCollection<EntityMetadata>>;
                 _state.Service.ExecuteCompleted -= new EventHandler<ExecuteCompletedEventArgs>(_serviceclient_ExecuteCompleted);
-                OrganizationResponse _Response = e.Result;
+                OrganizationResponse _Response = e.Error == null ? e.Result : null;
                 // Items are copied into the existing collection rather than replacing it, so the
                 // instance already returned to the caller is the one that gets filled.
-                foreach (var _Metadata in (ObservableCollection<EntityMetadata>)e.Result.Results.GetItem<string, object>("EntityMetadata"))
-                {
-                    _state.Data.Add(_Metadata);
-                }
+                if (_Response != null)
+                    foreach (var _Metadata in (ObservableCollection<EntityMetadata>)e.Result.Results.GetItem<string, object>("EntityMetadata"))
+                    {
+                        _state.Data.Add(_Metadata);
+                    }
                 _state.CallCompleted();
             }
         }

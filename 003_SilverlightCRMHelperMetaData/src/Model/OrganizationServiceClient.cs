@@ -32,6 +32,13 @@ namespace SilverlightCRMHelper.Model
         /// </summary>
         private readonly object completedLock = new object();
 
+        /// <summary>
+        /// Requests go out one at a time, each still in the background: Mono's channel is not safe
+        /// for calls made at once, as it opens itself on the first call and fills its serializer
+        /// cache without a lock.
+        /// </summary>
+        private readonly object sendLock = new object();
+
         public OrganizationServiceClient(Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)
         {
@@ -55,7 +62,13 @@ namespace SilverlightCRMHelper.Model
 
         private void Send<T>(Func<T> call, Action<T, Exception> raiseCompleted)
         {
-            Task.Run(call).ContinueWith(sent =>
+            Task.Run(() =>
+            {
+                lock (sendLock)
+                {
+                    return call();
+                }
+            }).ContinueWith(sent =>
             {
                 lock (completedLock)
                 {
