@@ -82,7 +82,7 @@ namespace SilverlightCRMHelper.MetaData
                 // Items are copied into the existing collection rather than replacing it, so the
                 // instance already returned to the caller is the one that gets filled.
                 if (_Response != null)
-                    foreach (var _Metadata in (ObservableCollection<EntityMetadata>)e.Result.Results.GetItem<string, object>("EntityMetadata"))
+                    foreach (var _Metadata in (ObservableCollection<EntityMetadata>)_Response.Results.GetItem<string, object>("EntityMetadata"))
                     {
                         _state.Data.Add(_Metadata);
                     }
