@@ -95,8 +95,8 @@ namespace SilverlightCRMHelper.MetaData
                 };
                 // Removing the handler before adding it keeps one copy subscribed for all the
                 // replies; the last reply removes it.
-                serviceClient.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(serviceClient_ExecuteCompleted);
-                serviceClient.ExecuteCompleted += new EventHandler<Model.ExecuteCompletedEventArgs>(serviceClient_ExecuteCompleted);
+                serviceClient.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(AddExisitingComponentToSolution_ExecuteCompleted);
+                serviceClient.ExecuteCompleted += new EventHandler<Model.ExecuteCompletedEventArgs>(AddExisitingComponentToSolution_ExecuteCompleted);
 
                 serviceClient.ExecuteAsync(_request, new AsyncStateResult<bool>
                 {
@@ -163,7 +163,7 @@ namespace SilverlightCRMHelper.MetaData
             _request.Parameters = new ParameterCollection() { new KeyValuePair<string, object>("Query", query) };
             // The returned collection starts empty and is filled when the reply arrives.
             var _entities = new ObservableCollection<Entity>();
-            ServiceClient.ExecuteCompleted += new EventHandler<Model.ExecuteCompletedEventArgs>(ServiceClient_ExecuteCompleted);
+            ServiceClient.ExecuteCompleted += new EventHandler<Model.ExecuteCompletedEventArgs>(RetrieveMultiple_ExecuteCompleted);
             ServiceClient.ExecuteAsync(_request, new AsyncStateResult<ObservableCollection<Entity>>
             {
                 AsyncCallBack = AsyncCallBack,
@@ -199,7 +199,7 @@ namespace SilverlightCRMHelper.MetaData
             // The returned entity is a placeholder. The callback receives the first sitemap
             // record, if one comes back.
             Entity _SitemapEntity = new Entity();
-            Service.ExecuteCompleted += new EventHandler<Model.ExecuteCompletedEventArgs>(Service_ExecuteCompleted);
+            Service.ExecuteCompleted += new EventHandler<Model.ExecuteCompletedEventArgs>(GetSiteMap_ExecuteCompleted);
             Service.ExecuteAsync(_request, new AsyncStateResult<Entity>
             {
                 AsyncCallBack = AsyncCallBack,
@@ -229,7 +229,7 @@ namespace SilverlightCRMHelper.MetaData
                                                 };
             //Make Blank Byte ...
             byte[] blankByte = new byte[4096];
-            Service.ExecuteCompleted += new EventHandler<Model.ExecuteCompletedEventArgs>(_serviceclient_ExecuteCompleted);
+            Service.ExecuteCompleted += new EventHandler<Model.ExecuteCompletedEventArgs>(ExportSolution_ExecuteCompleted);
             Service.ExecuteAsync(_request, new AsyncStateResult<byte[]>
             {
                 AsyncCallBack = AsyncCallBack,
@@ -354,7 +354,7 @@ namespace SilverlightCRMHelper.MetaData
             blankByte.CallCompleted();
         }
 
-        private static void serviceClient_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
+        private static void AddExisitingComponentToSolution_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
 
             var AsyncState = AsyncStateResult<bool>.ReplyTo(e, "AddSolutionComponent");
@@ -369,7 +369,7 @@ namespace SilverlightCRMHelper.MetaData
             // so the callback never runs.
             if (_AddExisitingComponentToSolutionCount == 0)
             {
-                AsyncState.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(serviceClient_ExecuteCompleted);
+                AsyncState.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(AddExisitingComponentToSolution_ExecuteCompleted);
                 AsyncState.CallCompleted();
             }
 
@@ -377,12 +377,12 @@ namespace SilverlightCRMHelper.MetaData
 
         }
 
-        private static void Service_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
+        private static void GetSiteMap_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
             //If "RetrieveMultiple" => we got what we wanted
             var blankEntity = AsyncStateResult<Entity>.ReplyTo(e, "RetrieveMultiple");
             if (blankEntity == null) return;
-            blankEntity.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(Service_ExecuteCompleted);
+            blankEntity.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(GetSiteMap_ExecuteCompleted);
             // Only the first sitemap record is kept. When no record comes back, Data keeps the
             // empty Entity created by GetSiteMap.
             if (e.Error == null && e.Result.Results.GetItem("EntityCollection") != null && (e.Result.Results.GetItem("EntityCollection") as EntityCollection).Entities.Count > 0)
@@ -391,12 +391,12 @@ namespace SilverlightCRMHelper.MetaData
             blankEntity.CallCompleted();
         }
 
-        private static void _serviceclient_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
+        private static void ExportSolution_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
             //If "ExportSolution" => we got what we wanted
             var blankByte = AsyncStateResult<byte[]>.ReplyTo(e, "ExportSolution");
             if (blankByte == null) return;
-            blankByte.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(_serviceclient_ExecuteCompleted);
+            blankByte.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(ExportSolution_ExecuteCompleted);
             // Data is replaced only when the result is a byte array. Otherwise the 4096-byte
             // placeholder stays in Data.
             if (e.Error == null && e.Result.Results.GetItem("ExportSolutionFile") is byte[])
@@ -429,7 +429,7 @@ namespace SilverlightCRMHelper.MetaData
             AsyncState.CallCompleted();
         }
 
-        private static void ServiceClient_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
+        private static void RetrieveMultiple_ExecuteCompleted(object sender, Model.ExecuteCompletedEventArgs e)
         {
             //If "RetrieveMultiple" => we got what we wanted
             var _data = AsyncStateResult<ObservableCollection<Entity>>.ReplyTo(e, "RetrieveMultiple");
@@ -438,7 +438,7 @@ namespace SilverlightCRMHelper.MetaData
             // subscribed and leaves that reply alone.
             if (_data != null)
             {
-                _data.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(ServiceClient_ExecuteCompleted);
+                _data.Service.ExecuteCompleted -= new EventHandler<Model.ExecuteCompletedEventArgs>(RetrieveMultiple_ExecuteCompleted);
                 // Entities are appended to the collection the caller already holds, so any UI
                 // bound to it updates as items arrive.
                 if (e.Error == null && e.Result.Results.GetItem("EntityCollection") != null && (e.Result.Results.GetItem("EntityCollection") as EntityCollection).Entities.Count > 0)

@@ -22,7 +22,7 @@ namespace SilverlightCRMHelper.MetaData
             ObservableCollection<EntityMetadata> _Result = new ObservableCollection<EntityMetadata>();
             // The handler is attached per call and detached on completion, so each request adds
             // exactly one subscriber to the shared ExecuteCompleted event.
-            Service.ExecuteCompleted += new EventHandler<ExecuteCompletedEventArgs>(_serviceclient_ExecuteCompleted);
+            Service.ExecuteCompleted += new EventHandler<ExecuteCompletedEventArgs>(GetAllEntities_ExecuteCompleted);
             Service.ExecuteAsync(_request, new AsyncStateResult<ObservableCollection<EntityMetadata>>() { AsyncCallBack = AsyncCallBack, Data = _Result, Service = Service });
             // The collection is empty at this point; items are added to this same instance when
             // the response arrives, so anything bound to it sees them appear.
@@ -42,7 +42,7 @@ namespace SilverlightCRMHelper.MetaData
             _request.Parameters.Add(new KeyValuePair<string, object>("RetrieveAsIfPublished", RetrieveIfpublished));
 
             EntityMetadata _Return = new EntityMetadata();
-            Service.ExecuteCompleted += new EventHandler<ExecuteCompletedEventArgs>(Service_ExecuteCompleted);
+            Service.ExecuteCompleted += new EventHandler<ExecuteCompletedEventArgs>(GetEntity_ExecuteCompleted);
             Service.ExecuteAsync(_request, new AsyncStateResult<EntityMetadata>() { AsyncCallBack = AsyncCallBack, Data = _Return, Service = Service });
 
             return _Return;
@@ -50,7 +50,7 @@ namespace SilverlightCRMHelper.MetaData
         }
 
 
-        static void Service_ExecuteCompleted(object sender, ExecuteCompletedEventArgs e)
+        static void GetEntity_ExecuteCompleted(object sender, ExecuteCompletedEventArgs e)
         {
             // Every subscriber of ExecuteCompleted sees every response on this client, so only
             // a "RetrieveEntity" answer, or the failure, of one GetEntity request is handled here.
@@ -58,7 +58,7 @@ namespace SilverlightCRMHelper.MetaData
             if (_state != null)
             {
                 // Detaching here keeps handlers from piling up across repeated calls.
-                _state.Service.ExecuteCompleted -= new EventHandler<ExecuteCompletedEventArgs>(Service_ExecuteCompleted);
+                _state.Service.ExecuteCompleted -= new EventHandler<ExecuteCompletedEventArgs>(GetEntity_ExecuteCompleted);
                 OrganizationResponse _Response = e.Error == null ? e.Result : null;
                 if (_Response != null)
                 {
@@ -71,13 +71,13 @@ namespace SilverlightCRMHelper.MetaData
             }
         }
 
-        static void _serviceclient_ExecuteCompleted(object sender, ExecuteCompletedEventArgs e)
+        static void GetAllEntities_ExecuteCompleted(object sender, ExecuteCompletedEventArgs e)
         {
             // Responses to other requests on the same client are ignored by name.
             AsyncStateResult<ObservableCollection<EntityMetadata>> _state = AsyncStateResult<ObservableCollection<EntityMetadata>>.ReplyTo(e, "RetrieveAllEntities");
             if (_state != null)
             {
-                _state.Service.ExecuteCompleted -= new EventHandler<ExecuteCompletedEventArgs>(_serviceclient_ExecuteCompleted);
+                _state.Service.ExecuteCompleted -= new EventHandler<ExecuteCompletedEventArgs>(GetAllEntities_ExecuteCompleted);
                 OrganizationResponse _Response = e.Error == null ? e.Result : null;
                 // Items are copied into the existing collection rather than replacing it, so the
                 // instance already returned to the caller is the one that gets filled.
